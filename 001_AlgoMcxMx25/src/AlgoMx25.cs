@@ -39,7 +39,7 @@ namespace AlgoMcxMx25
             // block size and loop bounds.
             NumUserPages = 8192L;
             StatusRegisterMask = 0xBC;
-            IoVoltage = VoltageLevel.Voltage3_3;
+            IoVoltage = VoltageLevel.V33;
             ChipId = new byte[] { 0xC2, 0x20, 0x15 };
             PartNamesString = "MX25V1606FM2I03";
             FactoryMode = true;
@@ -48,7 +48,7 @@ namespace AlgoMcxMx25
             DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
             InitTimeoutMs = 3000;
             BusyTimeoutMs = 500;
-            ClockSpeed = ClockFrequency.Fast;
+            ClockSpeed = ClockFrequency.Mhz25;
 
             FootNotes = "Device Register Information:";
             // Only one of these branches runs, chosen by the mask set in the constructor; with
@@ -159,11 +159,11 @@ namespace AlgoMcxMx25
             // status register and [2] enables factory mode. Changing the order changes which
             // operation runs.
             PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new ClearStatusRegister(FpgaApiV04,Parameters));
+            PreRegionOperations.Add(new AlgoMx25ClearStatusAndConfig(FpgaApiV04,Parameters));
             PreRegionOperations.Add(new AlgoMx25FactoryMode(FpgaApiV04, Parameters));
 
             //// Add flash operations - "post"
-            PostRegionOperations.Add(new StatusRegister(FpgaApiV04, Parameters));
+            PostRegionOperations.Add(new AlgoMx25StatusAndConfig(FpgaApiV04, Parameters));
             // Erase is not a pre-region operation; it runs only when the blank-check/erase setting
             // asks for it.
             EraseOperation = new AlgoMx25Erase(FpgaApiV04, Parameters);            
@@ -175,9 +175,9 @@ namespace AlgoMcxMx25
         /// <returns>A string of the algorithm data</returns>
         public override string CollectDeviceInfo()
         {
-            var m = new Memory();
-            var f = new Memory();
-            var device = new Device<int, Memory, Memory>(1, m, f);
+            var m = new Mx25DriverInfo();
+            var f = new Mx25DriverInfo();
+            var device = new MX25Info<int, Mx25DriverInfo, Mx25DriverInfo>(1, m, f);
             var result = JsonConvert.SerializeObject(device);
             return result;
         }
@@ -200,32 +200,32 @@ namespace AlgoMcxMx25
             var job = Convert.ToInt32(JobProcessEnum);
 
             // PROGRAM OPERATION
-            if (type == ExecutionFlowType.DoJob)
+            if (type == ExecutionFlowType.Program)
             {
                 Parameters.JobOperation = job == 0 ? JobOperation.Program : JobOperation.Verify;
 
                 // The ID check always comes first, so no other operation runs on a chip with the
                 // wrong identity.
-                ops.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0]));
+                ops.Enqueue(new DriverOperation(DriverOperationType.DriverOperation, PreRegionOperations[0]));
                 // Register clearing and factory mode change the device, so they run only for
                 // Program and are skipped for verify-only jobs.
                 if (Parameters.JobOperation == JobOperation.Program)
                 {
-                    ops.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[1]));
+                    ops.Enqueue(new DriverOperation(DriverOperationType.DriverOperation, PreRegionOperations[1]));
                     if (FactoryMode)
-                        ops.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[2]));
+                        ops.Enqueue(new DriverOperation(DriverOperationType.DriverOperation, PreRegionOperations[2]));
                 }
 
                 // Setting values: 4 = blank check, erase, blank check; 3 = erase, blank check; 2 =
                 // blank check only; 1 = erase only; any other value adds none of these.
                 var bce = Convert.ToInt32(JobBceProcessEnum);
                 if (bce == 4)
-                    ops.Enqueue(new DriverOperation(DriverOperationType.DeviceBlankCheckBeforeRegionOps, null,
+                    ops.Enqueue(new DriverOperation(DriverOperationType.BlankCheckBeforeErase, null,
                         new[] { 0 }));
                 if (bce == 4 || bce == 3 || bce == 1)
                     ops.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));
                 if (bce == 4 || bce == 3 || bce == 2)
-                    ops.Enqueue(new DriverOperation(DriverOperationType.DeviceBlankCheckAfterRegionOps, null,
+                    ops.Enqueue(new DriverOperation(DriverOperationType.BlankCheck, null,
                         new[] { 0 }));
 
                 // A null region list, or one without region 0, leaves out program and verify,
@@ -248,22 +248,22 @@ namespace AlgoMcxMx25
                 }
             }
             // READ OPERATION
-            else if (type == ExecutionFlowType.ReadOperation)
+            else if (type == ExecutionFlowType.Read)
             {
                 Parameters.JobOperation = JobOperation.NoOp;
                 Console.WriteLine($"  READ Operation: Add Operation to the Queue: {PreRegionOperations[0].Name} ");
-                ops.Enqueue(new DriverOperation(DriverOperationType.Run, PreRegionOperations[0]));
+                ops.Enqueue(new DriverOperation(DriverOperationType.DriverOperation, PreRegionOperations[0]));
                 // A read needs at least one region. A null or empty list throws instead of
                 // returning a queue that reads nothing.
                 if (enabledRegions is { Length: > 0 })
-                    ops.Enqueue(new DriverOperation(DriverOperationType.GenerateClippedRanges, null, enabledRegions));
+                    ops.Enqueue(new DriverOperation(DriverOperationType.Read, null, enabledRegions));
                 else
                     throw new ViperException(ErrorCodes.Validation, "ConstructOperationQueue has been called without a region enabled.");
             }
 
             Console.WriteLine($" ********** Add Operation to the Queue: {PostRegionOperations[0].Name} ");
             // Operation that always run the last after "write", "erase" or "read"
-            ops.Enqueue(new DriverOperation(DriverOperationType.Run, PostRegionOperations[0]));
+            ops.Enqueue(new DriverOperation(DriverOperationType.DriverOperation, PostRegionOperations[0]));
             return ops;
         }
 
@@ -302,13 +302,12 @@ namespace AlgoMcxMx25
         }
     
         /// <summary>
-        /// Any range in region 1 sets both flags (3). The boundary is not checked, and the list
-        /// that is looped over is MemoryRanges.
+        /// Any range in region 1 of currentRange sets both flags (3). The boundary is not checked.
         /// </summary>
         public void CheckForOtpData4K(IList<MemoryRange> currentRange)
         {
             OtpDataFlags = 0;
-            foreach (var memoryRange in MemoryRanges)
+            foreach (var memoryRange in currentRange)
             {
                 if (memoryRange.MemoryRegionIndex is 1)
                 {

@@ -52,14 +52,14 @@ namespace AlgoMcxMx25
             // gives the BP[2:0] table.
             StatusRegisterMask = 0x9C;
 
-            IoVoltage = VoltageLevel.Level3300mV;
+            IoVoltage = VoltageLevel.V33;
             ChipId = new byte[] { 0xC2, 0x20, 0x14 };
             // Derived from the identity fields above, so it must come after DeviceId, Version,
             // AlgoTypeVersion and AlgoFlavor are set.
             DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
             InitTimeoutMs = 3000;
             BusyTimeoutMs = 500;
-            ClockSpeed = ClockFrequency.Level30MHz;
+            ClockSpeed = ClockFrequency.Mhz25;
             FootNotes =   @"Device Register Information:";
 
             // Only the footnote text depends on these branches; the mask value itself is left
@@ -189,10 +189,10 @@ Security Register:
             // [2] as the OTP-protection check and status clear.
             PreRegionOperations.Add(new IdCheckOperation(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoMx25CheckOtpProtection(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new ClearStatusRegister(FpgaApiV04, Parameters));
+            PreRegionOperations.Add(new AlgoMx25ClearStatusAndConfig(FpgaApiV04, Parameters));
             
 
-            PostRegionOperations.Add(new StatusRegister(FpgaApiV04, Parameters));
+            PostRegionOperations.Add(new AlgoMx25StatusAndConfig(FpgaApiV04, Parameters));
             PostRegionOperations.Add(new AlgoMx25SecurityRegister(FpgaApiV04, Parameters));
 
 
@@ -231,8 +231,8 @@ Security Register:
             {
                 
                 Parameters.JobOperation = processType == 0
-                        ? JobOperation.JobOperationProgram
-                        : JobOperation.JobOperationProgramOnly;
+                        ? JobOperation.Program
+                        : JobOperation.Verify;
                 var dioJobType = Convert.ToInt32(JobBceProcessEnum);
 
                 // The ID check can be turned off, but the OTP check and status clear are added for
@@ -242,7 +242,7 @@ Security Register:
                     operationList.Enqueue(new DriverOperation(DriverOperationType.DriverOperation, PreRegionOperations[0]));
                 }
 
-                if (Parameters.JobOperation == JobOperation.JobOperationProgram)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     operationList.Enqueue(new DriverOperation(DriverOperationType.DriverOperation, PreRegionOperations[1]));
                     operationList.Enqueue(new DriverOperation(DriverOperationType.DriverOperation, PreRegionOperations[2]));
@@ -294,7 +294,7 @@ Security Register:
             }
             else if (type == ExecutionFlowType.Read)
             {
-                Parameters.JobOperation = JobOperation.JobOperationRead;
+                Parameters.JobOperation = JobOperation.EngineerRead;
                 // A read queues the ID check even when it is disabled.
                 operationList.Enqueue(new DriverOperation(DriverOperationType.DriverOperation, PreRegionOperations[0]));
                 if (enabledRegions != null && enabledRegions.Length > 0)

@@ -71,9 +71,13 @@ namespace AlgoApi
     public enum JobOperation
     {
         /// <summary>
-        /// Options sit in the upper nibble (0x10 to 0x30), leaving the low nibble free.
+        /// Options sit in the upper nibble (0x10 to 0x30); the job kinds sit in the low nibble.
         /// </summary>
         DefaultReadLfmSelection = 0x00,
+        Program = 0x01,
+        Verify = 0x02,
+        EngineerRead = 0x03,
+        NoOp = 0x04,
         IgnoreRegisterSettings = 0x10,
         RegisterProgAndVerify = 0x20,
         RegisterVerifyOnly = 0x30

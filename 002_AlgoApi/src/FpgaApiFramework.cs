@@ -80,7 +80,7 @@ namespace AlgoApi
             {
                 // API is not allowed to be used if ConstructHardwareControl is used because
                 // the dutHardware is accessible on InitDut only.
-                FpgaApi = new AlgoFpgaApi(dutHardware, control, dut, dutData);
+                FpgaApi = new AlgoFpgaApiv04(dutHardware, control, dut, dutData);
             }
 
             DutId = dut.Id;

@@ -50,13 +50,13 @@ namespace AlgoMcxMx25.Mx25X066
             // With 0xBC bits 7 and 5-2 are checked after a clear, matching the BP[3:0] footnote.
             StatusRegisterMask = 0xBC;
 
-            IoVoltage = VoltageLevel.Level3300mV;
+            IoVoltage = VoltageLevel.V33;
             ChipId = new byte[] { 0xC2, 0x20, 0x13 };
             PartNamesString = "MX25V40066M2I02";
             DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
             InitTimeoutMs = 3000;
             BusyTimeoutMs = 500;
-            ClockSpeed = ClockFrequency.Level30MHz;
+            ClockSpeed = ClockFrequency.Mhz25;
             FootNotes =
                 @"Device Register Information:
 Status Register:
@@ -121,7 +121,7 @@ Status Register:
             PreRegionOperations.Add(new AlgoMx25X066ClearStatusRegister(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoMx25ReadUniqueId(FpgaApiV04, Parameters));
 
-            PostRegionOperations.Add(new StatusRegister(FpgaApiV04, Parameters));
+            PostRegionOperations.Add(new AlgoMx25StatusAndConfig(FpgaApiV04, Parameters));
 
             EraseOperation = new AlgoMx25Erase(FpgaApiV04, Parameters);
 
@@ -154,14 +154,14 @@ Status Register:
             {
                     
                 Parameters.JobOperation = processType == 0
-                    ? JobOperation.JobOperationProgram
-                    : JobOperation.JobOperationProgramOnly;
+                    ? JobOperation.Program
+                    : JobOperation.Verify;
                 if (PreRegionOperations[0].Enabled)
                 {
                     operationList.Enqueue(new DriverOperation(DriverOperationType.DriverOperation, PreRegionOperations[0]));
                 }
 
-                if (Parameters.JobOperation == JobOperation.JobOperationProgram)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     operationList.Enqueue(new DriverOperation(DriverOperationType.DriverOperation, PreRegionOperations[1]));
                 }
@@ -206,7 +206,7 @@ Status Register:
             }
             else if (type == ExecutionFlowType.Read)
             {
-                Parameters.JobOperation = JobOperation.JobOperationRead;
+                Parameters.JobOperation = JobOperation.EngineerRead;
 
                 Console.WriteLine($"  READ Operation: Add Operation to the Queue: {PreRegionOperations[0].Name} ");
                 operationList.Enqueue(new DriverOperation(DriverOperationType.DriverOperation, PreRegionOperations[0]));
