@@ -1,6 +1,5 @@
 // Stand-in for the programmer framework's hardware interfaces (DataIO.Viper.Fpga and
 // DataIO.Viper.DriverInterface.Driver): only the members that the algorithms and the FPGA API call.
-using System.IO;
 
 namespace DataIO.Viper.Fpga
 {

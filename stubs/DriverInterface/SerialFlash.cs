@@ -88,13 +88,13 @@ namespace DataIO.Viper.Fpga
 
         public void Deselect()
         {
-            if (!_selected || _frame.Count == 0)
+            var wasSelected = _selected;
+            _selected = false;
+            if (!wasSelected || _frame.Count == 0)
             {
-                _selected = false;
                 return;
             }
 
-            _selected = false;
             switch (_frame[0])
             {
                 case 0x06: WriteEnabled = true; break;

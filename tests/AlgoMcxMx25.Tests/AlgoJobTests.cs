@@ -47,6 +47,7 @@ namespace AlgoMcxMx25.Tests
         {
             var algo = new AlgoMx25X06E();
             var site = Rig.Start(algo);
+            Array.Clear(site.Flash.Memory, 0xFFF00, 0x100);
             var otp = Rig.Image(64, 2);
             otp.CopyTo(algo.Otp.Data, 0);
             Rig.Image(100).CopyTo(algo.FlashCrc32.Data, 0);
