@@ -131,7 +131,7 @@ namespace DataIO.Viper.Fpga
                 return;
             }
 
-            var read = new byte[pages * size];
+            var read = (control & 0x1) == 0 ? new byte[pages * size] : null;
             for (var page = 0; page < pages; page++, address += (uint)size)
             {
                 if ((control & 0x1) == 0)
