@@ -629,6 +629,7 @@ namespace AlgoApi
                 // The hardware expects page sizes that are a multiple of 4
                 response.Fail = true;
                 response.ResponseString = "Error in expected modulo of page size";
+                return response;
             }
 
             // Each slice is handled as one page.
@@ -645,7 +646,7 @@ namespace AlgoApi
 
             // Address len
             var addressMode = 0x01000000u; // Standard mode
-            addressMode |= (0xF << _smClockLlatencyBits) & (command.CmdBusWidth << _smClockLlatencyBits);
+            addressMode |= (0xF << _smClockLlatencyBits) & (command.AddrBusWidth << _smClockLlatencyBits);
             addressMode |= command.AddressByteCount;
             _addrAndMode_WidthAndCntReg.Write(addressMode);
 
@@ -728,7 +729,8 @@ namespace AlgoApi
 
             _cmd_reg.Write(command);
 
-            WaitForSmNotBusyStatus(timeout, out var status);
+            if (WaitForSmNotBusyStatus(timeout, out var status))
+                toReturn.Status = spiApiResponseStatus.Timeout;
 
             // Now Read the ID back 4bytes at a time
             _control_reg.WriteBitMask(ManualReadMode, _smRdWrtBit, _BitCntOfSix);
@@ -740,7 +742,8 @@ namespace AlgoApi
                 _spi_page_size.Write(4);
                 _cmd_reg.Write(command);
 
-                WaitForSmNotBusyStatus(timeout, out status);
+                if (WaitForSmNotBusyStatus(timeout, out status))
+                    toReturn.Status = spiApiResponseStatus.Timeout;
 
                 var idRegValue = _data_read.Read();
 
@@ -794,11 +797,12 @@ namespace AlgoApi
             _control_reg.WriteBitMask(ManualWriteMode, _smRdWrtBit, _BitCntOfSix);
 
             // Each byte is written separately, and the code waits for idle before the next byte. A
-            // wait that times out is not reported, and the sequence goes on.
+            // wait that times out sets the Timeout status, and the sequence goes on.
             foreach (var c in command)
             {
                 _cmd_reg.Write(c);
-                WaitForSmNotBusyStatus(timeout, out var status);
+                if (WaitForSmNotBusyStatus(timeout, out var status))
+                    toReturn.Status = spiApiResponseStatus.Timeout;
             }
 
             // Now Read the ID back 4bytes at a time
@@ -810,7 +814,8 @@ namespace AlgoApi
                 var dummy = 0xFFu;
                 // 0xFF is sent only so that the clock runs while the 4 bytes are read in.
                 _cmd_reg.Write(dummy);
-                WaitForSmNotBusyStatus(timeout, out var status);
+                if (WaitForSmNotBusyStatus(timeout, out var status))
+                    toReturn.Status = spiApiResponseStatus.Timeout;
 
                 // swap endian to align with the memory extraction code
                 var outReg = ToArray(ReverseEndian(_data_read.Read()));

@@ -144,8 +144,8 @@ namespace AlgoApi
             // Execute test, return the offending pins's names.
             //
             var _pinOffenders = Control.DutContinuityCheck(Dut, _dutPinResources);
-            // Any failing pin sets the DUT display to Error and throws, so the method never
-            // returns true.
+            // Any failing pin sets the DUT display to Error and throws, so the method returns
+            // only when every checked pin passed.
             if (_pinOffenders.Count > 0)
             {
                 var _offenders = new StringBuilder();
@@ -159,8 +159,8 @@ namespace AlgoApi
                 throw new ViperException((ErrorCodes)ErrorCodes.CONTINUITY_TEST_FAIL, _offenders.ToString());
             }
 
-            // Reaching here means every checked pin passed; the value is always false.
-            return false;
+            // Reaching here means every checked pin passed.
+            return true;
         }
 
         /// <summary>

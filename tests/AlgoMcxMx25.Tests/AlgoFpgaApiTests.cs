@@ -112,6 +112,9 @@ namespace AlgoMcxMx25.Tests
             var read = new byte[512];
             Assert.False(_api.ReadData(FastRead, 1, 2, 256, read, 1000).Fail);
             Assert.Equal(data, read);
+
+            _api.ReadData(new SQspiCommandParameters("Quad I/O Read", 0xEB, 1, 4, 4, 3, 0, 24), 1, 1, 256, read, 1000);
+            Assert.Equal(4u, Register(2) >> 8 & 0xF);
         }
 
         [Fact]

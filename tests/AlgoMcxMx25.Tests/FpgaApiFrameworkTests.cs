@@ -37,7 +37,7 @@ namespace AlgoMcxMx25.Tests
             var site = Rig.Site(framework, new SerialFlash(new byte[] { 0xC2 }, 16));
             site.OpenPins.Add("EX1");
             site.OpenPins.Add("EX11");
-            Assert.False(framework.DoContinuityTest());
+            Assert.True(framework.DoContinuityTest());
 
             site.OpenPins.Add("EX9");
             var e = Assert.Throws<ViperException>(() => framework.DoContinuityTest());
