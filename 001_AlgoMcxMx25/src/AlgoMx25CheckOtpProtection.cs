@@ -49,7 +49,7 @@ namespace AlgoMcxMx25
                 throw new ViperException(ErrorCodes.Driver, "Fail to Read Security Register - " + response.ResponseString);
 
             byte mask = 0x02;
-            // Two passes with the flags shifted right by one after each, so the mask 0x02 is
+            // Two passes with the flags shifted left by one after each, so the mask 0x02 is
             // tested against flag bit 1 and then against flag bit 0.
             for (var i = 0; i < 2; i++)
             {
@@ -57,7 +57,7 @@ namespace AlgoMcxMx25
                 if (((otpDataFlags & mask) is not 0) && ((responseBuffer[0] & otpDataFlags) is not 0))
                     throw new ViperException(ErrorCodes.Verify, $"Security OTP portion is already protected - Programming enabled Security OTP: 0x{otpDataFlags:X2} - SecurityRegister (Bit1-0):0x{responseBuffer[0] & (0x1 | 0x2):X2} ");
                 
-                otpDataFlags >>= 1;
+                otpDataFlags <<= 1;
             }            
         }
 

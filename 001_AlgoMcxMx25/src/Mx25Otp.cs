@@ -634,9 +634,9 @@ namespace AlgoMcxMx25
                 throw new ViperException(ErrorCodes.OperationNotSupported, $" Failed to enter secured OTP area - Status: {result.ResponseValue:X} - {result.ResponseString} ");
 
 
-            // The status returned by ReadData is not checked. The exit command below still runs
-            // after the read.
-            this._api.ReadData(this._readCommand
+            // The exit command below still runs after the read; a failed read is reported once
+            // the chip has left OTP mode.
+            var readResult = this._api.ReadData(this._readCommand
                  , (uint)dataSlice.SliceOffset + this._memOffset
                  , (uint)dataSlice.NumberOfSlices
                  , (uint)this._currentRegion.SliceSizeBytes
@@ -666,6 +666,9 @@ namespace AlgoMcxMx25
 
 
             ((IAlgoApi)this._api).ResetCommandInterface();
+
+            if (readResult.Fail)
+                throw new ViperException(ErrorCodes.OperationFailed, $"OTP Read - Address: {dataSlice.SliceOffset} - {readResult.ResponseString}");
         }
       
         public void BeginRange( IMemoryRegion region, long startSliceIndex)

@@ -151,9 +151,8 @@ namespace AlgoMcxMx25
                      0);
 
                     byte[] dataReadSecRegister;
-                    // The read status is not checked here, and the register is indexed at [0]
-                    // directly.
-                    _api.ReadDataFifo(readParms, 0x0, 1, 1, out dataReadSecRegister);
+                    if (_api.ReadDataFifo(readParms, 0x0, 1, 1, out dataReadSecRegister).Fail)
+                        throw new ViperException(ErrorCodes.OperationAborted, "Fail to Read Security Register");
                     Logger.Info(((IAlgoApi)_api).CreateStringFromBuffer("Read - Security Register: ", dataReadSecRegister));
 
                     // Turns the raw bit back into the enum so the value read from the device
@@ -363,9 +362,8 @@ namespace AlgoMcxMx25
                       0);
 
                     byte[] dataReadStatus;
-                    // The read results are not checked in the engineer read path, unlike in
-                    // VerifyRegister.
-                    _api.ReadDataFifo(command, 0x0, 1, 1, out dataReadStatus);
+                    if (_api.ReadDataFifo(command, 0x0, 1, 1, out dataReadStatus).Fail)
+                        throw new ViperException(ErrorCodes.OperationAborted, "Fail to Read Status Register");
                     Logger.Info(((IAlgoApi)_api).CreateStringFromBuffer("Read - Status Register: ", dataReadStatus));
                     StatusReg = dataReadStatus[0];
 
@@ -381,7 +379,8 @@ namespace AlgoMcxMx25
                     0);
 
                     byte[] dataRead;
-                    _api.ReadDataFifo(command, 0x0, 1, 1, out dataRead);
+                    if (_api.ReadDataFifo(command, 0x0, 1, 1, out dataRead).Fail)
+                        throw new ViperException(ErrorCodes.OperationAborted, "Fail to Read Configuration Register");
                     Logger.Info(((IAlgoApi)_api).CreateStringFromBuffer("Read - Configuration Register: ", dataRead));
                     ConfigurationReg = dataRead[0];
                     break;

@@ -113,6 +113,11 @@ namespace AlgoMcxMx25.Tests
             Assert.Equal(0x0C, registers.StatusReg);
             Assert.Equal(0x08, registers.ConfigurationReg);
             Assert.Equal(AlgoMx25SecurityRegister.SfValueSecurity.LdsoLockedDown0X02, ((AlgoMx25SecurityRegister)algo.PostRegionOperations[1]).SecurityReg);
+
+            algo.Parameters.OtpPageSize = 62;
+            var e = Assert.Throws<ViperException>(() => algo.Execute(ExecutionFlowType.Read, new[] { 1 }, site));
+            Assert.Equal(ErrorCodes.OperationFailed, e.Code);
+            Assert.False(site.Flash.InSecuredOtp);
         }
 
         [Fact]

@@ -86,18 +86,21 @@ namespace AlgoMcxMx25.Tests
             Assert.Equal(3, algo.OtpDataFlags);
         }
 
-        [Fact]
-        public void LockedOtpIsNotProgrammed()
+        [Theory]
+        [InlineData(3)]
+        [InlineData(1)]
+        public void LockedOtpIsNotProgrammed(int otpDataFlags)
         {
             var algo = new AlgoMx25X06E();
             var site = Rig.Start(algo);
             site.Flash.Security = 0x02;
             Array.Clear(site.Flash.Memory, 0, 16);
-            algo.OtpDataFlags = 3;
+            algo.OtpDataFlags = otpDataFlags;
 
             var e = Assert.Throws<ViperException>(() => algo.Execute(ExecutionFlowType.Program, new[] { 0, 1 }, site));
 
             Assert.Equal(ErrorCodes.Verify, e.Code);
+            Assert.Contains("already protected", e.Message);
             Assert.Equal(0, site.Flash.Memory[0]);
         }
 

@@ -60,9 +60,10 @@ namespace AlgoMcxMx25.Mx25x066
             }
 
             var readSrCommand = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 1, 0, 0, 0);
-            // The returned status is not checked here; statusReg[0] is read below with no length
-            // check.
-            _api.ReadDataFifo(readSrCommand, 0x00, 1, 1, out var statusReg);
+            if (_api.ReadDataFifo(readSrCommand, 0x00, 1, 1, out var statusReg).Fail)
+            {
+                throw new ViperException(ErrorCodes.RegisterSettingsError, " Failed to read Status Register ");
+            }
             Logger.Info(_api.CreateStringFromBuffer("Status Register value from device: ", statusReg));
             // Only the masked bits are compared. For example, with mask 0xBC and read-back 0x03,
             // 0x03 & 0xBC = 0x00 matches a clear value of 0.
