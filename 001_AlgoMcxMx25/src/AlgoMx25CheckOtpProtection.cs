@@ -55,7 +55,7 @@ namespace AlgoMcxMx25
             {
                 // protected portion is already enabled 
                 if (((otpDataFlags & mask) is not 0) && ((responseBuffer[0] & otpDataFlags) is not 0))
-                    throw new ViperException(ErrorCodes.Verify, $"Security OTP portion is already protected - Programming enabled Security OTP: 0x{otpDataFlags:X2} - SecurityRegister (Bit1-0):0x{responseBuffer[0] & (0x1 | 0x2):X2} ");
+                    throw new ViperException(ErrorCodes.Verify, $"Security OTP portion is already protected - Programming enabled Security OTP: 0x{_parms.Ref.OtpDataFlags:X2} - SecurityRegister (Bit1-0):0x{responseBuffer[0] & (0x1 | 0x2):X2} ");
                 
                 otpDataFlags <<= 1;
             }            
