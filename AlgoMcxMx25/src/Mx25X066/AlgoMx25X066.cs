@@ -7,7 +7,6 @@ using AlgoFoundation;
 using DataIO.Viper.DriverInterface.Driver;
 using AlgoDioBase;
 using AlgoDioBase.StdOperations;
-using AlgoMcxMx25.Mx25x066;
 using Newtonsoft.Json;
 using ViperExceptions;
 

@@ -8,7 +8,7 @@ using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Logger;
 using ViperExceptions;
 
-namespace AlgoMcxMx25.Mx25x066
+namespace AlgoMcxMx25.Mx25X066
 
 { 
 
