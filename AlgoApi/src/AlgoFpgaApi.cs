@@ -20,7 +20,7 @@ namespace AlgoApi
         /// The control latency field is bits 8..15 of the control register. The same shift also
         /// places the bus width nibble at bits 8..11 in the width and address mode registers.
         /// </summary>
-        private const int _smClockLlatencyBits = 8;
+        private const int _smClockLatencyBits = 8;
 
         //Reset bit
         private const int _smVerifyResetBit = 7;
@@ -318,7 +318,7 @@ namespace AlgoApi
             // Dummy count
             // Data width
             var dummyCntDataWidth = ((0xF << _smStallCounterBits) & (command.Dummy << _smStallCounterBits)); //Dummy Count
-            dummyCntDataWidth |= ((0xF << _smClockLlatencyBits) & (command.CmdBusWidth << _smClockLlatencyBits)); //Data width
+            dummyCntDataWidth |= ((0xF << _smClockLatencyBits) & (command.CmdBusWidth << _smClockLatencyBits)); //Data width
             dummyCntDataWidth |= (0xF & command.DataBusWidth); // Data bus width
             _dummyCntDataWidth.Write(dummyCntDataWidth);
 
@@ -326,8 +326,8 @@ namespace AlgoApi
             var addressMode = 0x01000000u; // Standard mode
             // Address bus width in bits 8..11 and address byte count in the low bits, both on top
             // of standard mode bit 24. For example, width 1 with 4 bytes gives 0x01000104.
-            addressMode |= (0xF << _smClockLlatencyBits) &
-                           (command.AddrBusWidth << _smClockLlatencyBits);
+            addressMode |= (0xF << _smClockLatencyBits) &
+                           (command.AddrBusWidth << _smClockLatencyBits);
             addressMode |= command.AddressByteCount;
             _addrAndMode_WidthAndCntReg.Write(addressMode);
 
@@ -464,14 +464,14 @@ namespace AlgoApi
             // Dummy count
             // Data width
             var dummyCntDataWidth = ((0xF << _smStallCounterBits)  & (command.Dummy << _smStallCounterBits)); //Dummy Count
-            dummyCntDataWidth |= ((0xF << _smClockLlatencyBits) & (command.CmdBusWidth << _smClockLlatencyBits)); //Data width
+            dummyCntDataWidth |= ((0xF << _smClockLatencyBits) & (command.CmdBusWidth << _smClockLatencyBits)); //Data width
             dummyCntDataWidth |= (0xF & command.DataBusWidth); // Data bus width
             _dummyCntDataWidth.Write(dummyCntDataWidth);
 
             // Address len
             var addressMode = 0x01000000u; // Standard mode
-            addressMode |= (0xF << _smClockLlatencyBits) &
-                           (command.AddrBusWidth << _smClockLlatencyBits);
+            addressMode |= (0xF << _smClockLatencyBits) &
+                           (command.AddrBusWidth << _smClockLatencyBits);
             addressMode |= command.AddressByteCount;
             _addrAndMode_WidthAndCntReg.Write(addressMode);
 
@@ -530,14 +530,14 @@ namespace AlgoApi
             // Dummy count
             // Data width
             var dummyCntDataWidth = ((0xF << _smStallCounterBits) & (command.Dummy << _smStallCounterBits)); //Dummy Count
-            dummyCntDataWidth |= ((0xF << _smClockLlatencyBits) & (command.CmdBusWidth << _smClockLlatencyBits)); //Data width
+            dummyCntDataWidth |= ((0xF << _smClockLatencyBits) & (command.CmdBusWidth << _smClockLatencyBits)); //Data width
             dummyCntDataWidth |= (0xF & command.DataBusWidth); // Data bus width
             _dummyCntDataWidth.Write(dummyCntDataWidth);
 
             // Address len
             var addressMode = 0x01000000u; // Standard mode
-            addressMode |= (0xF << _smClockLlatencyBits) &
-                           (command.AddrBusWidth << _smClockLlatencyBits);
+            addressMode |= (0xF << _smClockLatencyBits) &
+                           (command.AddrBusWidth << _smClockLatencyBits);
             addressMode |= command.AddressByteCount;
             _addrAndMode_WidthAndCntReg.Write(addressMode);
 
@@ -640,13 +640,13 @@ namespace AlgoApi
             // Dummy count
             // Data width
             var dummyCntDataWidth = ((0xF << _smStallCounterBits) & (command.Dummy << _smStallCounterBits)); //Dummy Count
-            dummyCntDataWidth |= ((0xF << _smClockLlatencyBits) & (command.CmdBusWidth << _smClockLlatencyBits)); //Data width
+            dummyCntDataWidth |= ((0xF << _smClockLatencyBits) & (command.CmdBusWidth << _smClockLatencyBits)); //Data width
             dummyCntDataWidth |= (0xF & command.DataBusWidth); // Data bus width
             _dummyCntDataWidth.Write(dummyCntDataWidth);
 
             // Address len
             var addressMode = 0x01000000u; // Standard mode
-            addressMode |= (0xF << _smClockLlatencyBits) & (command.AddrBusWidth << _smClockLlatencyBits);
+            addressMode |= (0xF << _smClockLatencyBits) & (command.AddrBusWidth << _smClockLatencyBits);
             addressMode |= command.AddressByteCount;
             _addrAndMode_WidthAndCntReg.Write(addressMode);
 
@@ -1107,7 +1107,7 @@ namespace AlgoApi
             else if (clkFreq == ClockFrequency.Mhz25)
                 latency = 1u;
 
-            _control_reg.WriteBitMask(latency, _smClockLlatencyBits, _BitCntOfEight);
+            _control_reg.WriteBitMask(latency, _smClockLatencyBits, _BitCntOfEight);
 
             // Setup for StallCounter value [23:16]
             _control_reg.WriteBitMask(4, _smStallCounterBits, _BitCntOfEight);

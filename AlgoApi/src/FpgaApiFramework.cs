@@ -93,23 +93,23 @@ namespace AlgoApi
         /// </summary>
         public virtual bool DoContinuityTest()
         {
-            List<IPinResource> _dutPinResources;
+            List<IPinResource> dutPinResources;
             // Null and empty filters are treated the same: every pin the hardware reports is
             // tested.
             if (PinResourceFilter == null || PinResourceFilter.Length == 0)
             {
                 // No filters are applied, so use the full list of pins.
-                _dutPinResources = Control.PinResources;
+                dutPinResources = Control.PinResources;
             }
             else
             {
-                _dutPinResources = new List<IPinResource>();
+                dutPinResources = new List<IPinResource>();
 
-                foreach (var _pRes in PinResourceFilter)
+                foreach (var pinFilter in PinResourceFilter)
                 {
                     // Only the text before the first '&' is a pin name; "EX17&SKIP" splits to
                     // ["EX17", "SKIP"].
-                    var split = _pRes.Split('&');
+                    var split = pinFilter.Split('&');
                     //
                     //need to process options in the split list
                     //
@@ -125,7 +125,7 @@ namespace AlgoApi
                         {
                             // Reports the whole filter entry, option included, even though the pin
                             // name itself may exist.
-                            throw new ViperException(ErrorCodes.UNKNOWN_PIN, string.Format("Pin '{0}' not found", _pRes));
+                            throw new ViperException(ErrorCodes.UNKNOWN_PIN, string.Format("Pin '{0}' not found", pinFilter));
                         }
                     }
                     else
@@ -135,7 +135,7 @@ namespace AlgoApi
                         if (Control.PinResources.Any(x => x.PinName == split[0]))
                         {
                             // A duplicate name in the filter adds the same pin again.
-                            _dutPinResources.Add(Control.PinResources.Find(x => x.PinName == split[0]));
+                            dutPinResources.Add(Control.PinResources.Find(x => x.PinName == split[0]));
                         }
                     }
                 }
@@ -143,20 +143,20 @@ namespace AlgoApi
             //
             // Execute test, return the offending pins's names.
             //
-            var _pinOffenders = Control.DutContinuityCheck(Dut, _dutPinResources);
+            var pinOffenders = Control.DutContinuityCheck(Dut, dutPinResources);
             // Any failing pin sets the DUT display to Error and throws, so the method returns
             // only when every checked pin passed.
-            if (_pinOffenders.Count > 0)
+            if (pinOffenders.Count > 0)
             {
-                var _offenders = new StringBuilder();
+                var message = new StringBuilder();
                 Control.SetDutDisplay(Dut, DutState.Error);
 
-                _offenders.AppendLine(string.Format("DUT {0} Continuity FAIL, on following pins:", Dut.Id));
-                foreach (var _pName in _pinOffenders)
+                message.AppendLine(string.Format("DUT {0} Continuity FAIL, on following pins:", Dut.Id));
+                foreach (var offender in pinOffenders)
                 {
-                    _offenders.AppendLine(string.Format("    DUT {0}:{1}", Dut.Id, GetRealPinName(_pName.PinName)));
+                    message.AppendLine(string.Format("    DUT {0}:{1}", Dut.Id, GetRealPinName(offender.PinName)));
                 }
-                throw new ViperException((ErrorCodes)ErrorCodes.CONTINUITY_TEST_FAIL, _offenders.ToString());
+                throw new ViperException((ErrorCodes)ErrorCodes.CONTINUITY_TEST_FAIL, message.ToString());
             }
 
             // Reaching here means every checked pin passed.

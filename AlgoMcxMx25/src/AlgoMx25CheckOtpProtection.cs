@@ -7,7 +7,7 @@ using DataIO.Viper.DriverInterface.Driver;
 namespace AlgoMcxMx25
 {
     /// <summary>
-    ///  Make sure OPT portion is not protected
+    ///  Make sure OTP portion is not protected
     /// </summary>
     [Serializable]
     public class AlgoMx25CheckOtpProtection : IRun

@@ -60,7 +60,7 @@ namespace AlgoMcxMx25
                 if (_parms.NumUserPages <= 2048)
                     divider = (uint)(_parms.NumUserPages / 256);
 
-                var opCode32KErase = new SQspiCommandParameters("Block Erase Command - 64K", 0xD8, 1, 1, 1, 3, 0, 0, 5, 6,
+                var opCode64KErase = new SQspiCommandParameters("Block Erase Command - 64K", 0xD8, 1, 1, 1, 3, 0, 0, 5, 6,
                     0xFFFFFFFE, 0x00, 0xFFFFFFFF);
 
                 // NumUserPages/256 is the number of 64 KB blocks, for example 8192/256 = 32.
@@ -68,7 +68,7 @@ namespace AlgoMcxMx25
                 {
                     // Offset example: block 16 × 65536 = 0x100000.
                     var byteOffset = eraseSector * 65536;
-                    _apiV04.EraseDevice(opCode32KErase, divider, 65536, byteOffset, 65536, 8000);
+                    _apiV04.EraseDevice(opCode64KErase, divider, 65536, byteOffset, 65536, 8000);
                     // Each batch has to finish and pass before the next one starts, and a failure
                     // reports the offset where that batch began.
                     var resultVerify = _apiV04.EndVerifyData(20000);

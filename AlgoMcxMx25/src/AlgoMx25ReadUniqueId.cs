@@ -49,12 +49,12 @@ namespace AlgoMcxMx25
         /// </summary>
         public void Run()
         {
-            var set0NonVolatileR = new SQspiCommandParameters("Read UID", 0x5A, 0x1, 0x1, 0x1, 0x3, 0x0, 0x8);
+            var readUidCommand = new SQspiCommandParameters("Read UID", 0x5A, 0x1, 0x1, 0x1, 0x3, 0x0, 0x8);
             byte[] data;
 
             // Reads exactly 15 bytes; the length check below still guards against a short buffer
             // coming back on success.
-            if (_apiV04.ReadDataFifo(set0NonVolatileR, 0x70, 1, 15, out data).Fail)
+            if (_apiV04.ReadDataFifo(readUidCommand, 0x70, 1, 15, out data).Fail)
             {
                 throw new ViperException(ErrorCodes.DeviceInitialization, $"Device Unique ID Error !!! ");
             }

@@ -19,7 +19,7 @@ namespace AlgoMcxMx25
     public class AlgoMx25X06E : AlgoMx25
     {
         /// <summary>
-        /// AlgoMx25 Class Constructor
+        /// AlgoMx25X06E Class Constructor
         /// </summary>
 
         public AlgoMx25X06E()
@@ -173,9 +173,9 @@ Security Register:
             MemoryRegions.Add(FlashCrc32);
 
 
-            var field_params = new Dictionary<string, string>();
+            var otpFieldParams = new Dictionary<string, string>();
 
-            Otp = new AlgoMx25Otp("Secured OTP", NumOtpPages, field_params, FpgaApiV04, Parameters, readCommand, progCommand);
+            Otp = new AlgoMx25Otp("Secured OTP", NumOtpPages, otpFieldParams, FpgaApiV04, Parameters, readCommand, progCommand);
             MemoryRegions.Add(Otp);
 
 

@@ -30,7 +30,7 @@ namespace AlgoMcxMx25
         private uint _memOffset;
         protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         
-        private bool enabled = true;
+        private bool _enabled = true;
 
         public OtpWriteOperation(IAlgoFpgaV04 api, AlgoMx25AlgorithmSettings parameters, SQspiCommandParameters writeCommand, uint memPageOffset)
         {
@@ -38,7 +38,7 @@ namespace AlgoMcxMx25
             this._api = api;
             this._writeCommand = writeCommand;
             this._memOffset = memPageOffset;
-            this.enabled = true;
+            this._enabled = true;
         }
 
         public string Name
@@ -61,11 +61,11 @@ namespace AlgoMcxMx25
         {
             get
             {
-                return this.enabled;
+                return this._enabled;
             }
             set
             {
-                this.enabled = value;
+                this._enabled = value;
             }
         }
 
@@ -368,7 +368,7 @@ namespace AlgoMcxMx25
         private AlgoMx25AlgorithmSettings _parms;
         private IAlgoFpgaV04 _api;
         private SQspiCommandParameters _readCommand;
-        private byte[] buffer;
+        private byte[] _buffer;
         private uint _memOffset;
 
         public bool Optional
@@ -437,7 +437,7 @@ namespace AlgoMcxMx25
         {
             get
             {
-                return this.buffer;
+                return this._buffer;
             }
             set
             {
@@ -453,10 +453,10 @@ namespace AlgoMcxMx25
             this._enabled = true;
             // One page of 0xFF, sized once from OtpPageSize; if the settings change after
             // construction the buffer is not resized.
-            this.buffer = new byte[this._parms.OtpPageSize];
+            this._buffer = new byte[this._parms.OtpPageSize];
             for (int i = 0; i < this._parms.OtpPageSize; i++)
             {
-                this.buffer[i] = 0xFF;
+                this._buffer[i] = 0xFF;
             }
         }
                 

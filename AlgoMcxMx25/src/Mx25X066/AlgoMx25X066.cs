@@ -19,7 +19,7 @@ namespace AlgoMcxMx25.Mx25X066
     public class AlgoMx25X066 : AlgoMx25
     {
         /// <summary>
-        /// AlgoMx25 Class Constructor
+        /// AlgoMx25X066 Class Constructor
         /// </summary>
 
         public AlgoMx25X066()
@@ -104,9 +104,9 @@ Status Register:
             };
 
             // Unlike the other part, no MaxSubRangeSize entry is supplied.
-            var field_params = new Dictionary<string, string>();
+            var fieldParams = new Dictionary<string, string>();
 
-            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, field_params, FpgaApiV04, Parameters, readCommand, progCommand);
+            FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, fieldParams, FpgaApiV04, Parameters, readCommand, progCommand);
             MemoryRegions.Add(FlashCrc32);
 
             PowerUp = new PowerUpOperation(FpgaApiV04, Parameters);

@@ -51,12 +51,12 @@ namespace AlgoMcxMx25.Mx25X066
         public void Run()
         {
 
-            SQspiCommandParameters set0Array = new SQspiCommandParameters("Write Status Register", 0x01, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);
+            SQspiCommandParameters writeSrCommand = new SQspiCommandParameters("Write Status Register", 0x01, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0x00, 0xFFFFFFFF);
             // Writes one byte at address 0; the command parameters are passed as they stand.
-            spiApiResponse destArray1 = _api.WriteCmdFifoData(set0Array, 0, new[] { _statusRegClearValue }, true, true);
-            if (destArray1.Fail)
+            spiApiResponse writeResponse = _api.WriteCmdFifoData(writeSrCommand, 0, new[] { _statusRegClearValue }, true, true);
+            if (writeResponse.Fail)
             {
-                throw new ViperException(ErrorCodes.RegisterSettingsError, $" Failed to write Status and Configuration Register - Status: {destArray1.ResponseValue:X}  ");
+                throw new ViperException(ErrorCodes.RegisterSettingsError, $" Failed to write Status and Configuration Register - Status: {writeResponse.ResponseValue:X}  ");
             }
 
             var readSrCommand = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 1, 0, 0, 0);
