@@ -207,18 +207,17 @@ namespace AlgoApi
 
             // Set the address length, and mode.  Standard mode with a single bit address bus
             var addressMode = 0x01000100u | addressByteCount;
-            _addrAndMode_WidthAndCntReg.Write((uint) addressMode);
+            _addrAndMode_WidthAndCntReg.Write(addressMode);
 
             // Set the dummy count (this is automatically applied).  No dummy cycles for these commands
             // Data width: (Single = 0x01, Dual = 0x02, Quad = 0x04, Octal = 0x08)
-            var dummyCntDataWidth = 0x101;
-            _dummyCntDataWidth.Write((uint) dummyCntDataWidth);
+            _dummyCntDataWidth.Write(0x101);
 
             // Send the command
             _cmd_reg.Write(command);
 
             // Wait without delay until state machine goes back to idle
-            if (WaitForSmNotBusyStatus(10, out statusValue) == true)
+            if (WaitForSmNotBusyStatus(10, out statusValue))
             {
                 Console.WriteLine($"  SendCommand() ERROR  0x{statusValue:X}");
                 return true;
@@ -242,7 +241,6 @@ namespace AlgoApi
         {
             // Returns true only on timeout. An idle state or a set error bit both return false, so
             // callers must check statusValue for errors.
-            var timeout = (long)initTimeoutMs;
             _timer.Restart();
 
             // Use busy and error bits for loop, plus timeout
@@ -257,7 +255,7 @@ namespace AlgoApi
                     break;
                 }
 
-                if (_timer.ElapsedMilliseconds > timeout)
+                if (_timer.ElapsedMilliseconds > initTimeoutMs)
                 {
                     _timer.Stop();
                     return true;
@@ -270,7 +268,7 @@ namespace AlgoApi
                 {
                     // only sleep if it is going to be a long load command, takes 200us at 6.25 MHz to
                     //  prgramm 128 bytes - so we should not sleep for data transfers
-                    Thread.Sleep((int) _threadSleepcnt);
+                    Thread.Sleep(_threadSleepcnt);
                 }
             } while (true);
 
@@ -296,7 +294,7 @@ namespace AlgoApi
             if ((pageLength % 4) != 0)
             {
                 response.Fail = true;
-                response.ResponseString = string.Format("AlgoFpgaApi only supports page lengths of modulo of 4 bytes");
+                response.ResponseString = "AlgoFpgaApi only supports page lengths of modulo of 4 bytes";
                 return response;
             }
 
@@ -381,9 +379,7 @@ namespace AlgoApi
             
             // Dummy count
             // Data width
-            var dummyCntDataWidth = 0U;
-            dummyCntDataWidth |= 0x101; // Single bit command and data bus width
-            _dummyCntDataWidth.Write(dummyCntDataWidth);
+            _dummyCntDataWidth.Write(0x101); // Single bit command and data bus width
 
             //// Address len
             var addressMode = 0x01000100u | byteCount;
@@ -415,9 +411,7 @@ namespace AlgoApi
             // Write the command to the device
             _cmd_reg.Write(command.Instruction);
 
-            var response = EndVerifyData(20000);
-
-            return response;
+            return EndVerifyData(20000);
         }
 
         /// <summary>
@@ -443,7 +437,7 @@ namespace AlgoApi
             if ((pageLength % 4) != 0)
             {
                 response.Fail = true;
-                response.ResponseString = string.Format("AlgoFpgaApi only supports page lengths of modulo of 4 bytes");
+                response.ResponseString = "AlgoFpgaApi only supports page lengths of modulo of 4 bytes";
                 return response;
             }
 
@@ -522,7 +516,7 @@ namespace AlgoApi
             if ((pageLength % 4) != 0)
             {
                 response.Fail = true;
-                response.ResponseString = string.Format("AlgoFpgaApi only supports page lengths of modulo of 4 bytes");
+                response.ResponseString = "AlgoFpgaApi only supports page lengths of modulo of 4 bytes";
                 return response;
             }
 
@@ -571,8 +565,7 @@ namespace AlgoApi
         {
             var response = new spiApiResponse{Fail = false};
 
-            var smStatus = new uint();
-            var waitStatus = WaitForSmNotBusyStatus(timeout, out smStatus);
+            var waitStatus = WaitForSmNotBusyStatus(timeout, out var smStatus);
             response.ResponseValue = smStatus;
 
             if (waitStatus)
@@ -589,10 +582,10 @@ namespace AlgoApi
 
                 // The verify address register counts 32 bit words. For example, a base of 0x1000
                 // and word 5 give an error address of 0x1014.
-                var err_address = _currentDevAddress + ((_verify_address.Read()) * 4);
-                // The format lists the high address first: the range shown is err_address + 3 down
-                // to err_address, covering the 4 bytes of one word.
-                response.ResponseString = string.Format("ERROR at Byte address range: 0x{0:X} to 0x{1:X}, Expected: 0x{2:X8}, Actual: 0x{3:X8} ", err_address + 3, err_address, expected, actual);
+                var errAddress = _currentDevAddress + _verify_address.Read() * 4;
+                // The format lists the high address first: the range shown is errAddress + 3 down
+                // to errAddress, covering the 4 bytes of one word.
+                response.ResponseString = string.Format("ERROR at Byte address range: 0x{0:X} to 0x{1:X}, Expected: 0x{2:X8}, Actual: 0x{3:X8} ", errAddress + 3, errAddress, expected, actual);
             }
             else if ((smStatus & 0x10) == 0x10)
             {
@@ -664,7 +657,7 @@ namespace AlgoApi
             _control_reg.WriteBitMask(StdPageOpMode, _smTransactionTypeCtrlBits, _BitCntOfTwo);
 
             // set the read cycle to expect a 32 bit page
-            _control_reg.WriteBitMask(1, _smReadProvide4kBuffer, _BitCntOfOne);
+            _control_reg.WriteBitMask(BitSet, _smReadProvide4kBuffer, _BitCntOfOne);
 
             Thread.Sleep(_threadSleepcnt);
 
@@ -687,7 +680,7 @@ namespace AlgoApi
         {
             // Debug.Assert runs only in debug builds. Release builds pass dataLength through
             // without checking it.
-            System.Diagnostics.Debug.Assert(dataLength == data.Length);
+            Debug.Assert(dataLength == data.Length);
             _dutData.WriteToDuts(new[] { _dut.Id }, data, (int)dataLength);
         }
 
@@ -757,7 +750,7 @@ namespace AlgoApi
             ChipSelectPin(true, 1);
             // Clears manual mode after the chip select pin is released, so the next transaction
             // starts from the normal state.
-            _control_reg.WriteBitMask(0, _smRdWrtBit, _BitCntOfSix);
+            _control_reg.WriteBitMask(BitReset, _smRdWrtBit, _BitCntOfSix);
             return toReturn;
         }
 
@@ -811,9 +804,8 @@ namespace AlgoApi
             for (uint i = 0; i < dataLength; i += 4)
             {
                 _spi_page_size.Write(4);
-                var dummy = 0xFFu;
                 // 0xFF is sent only so that the clock runs while the 4 bytes are read in.
-                _cmd_reg.Write(dummy);
+                _cmd_reg.Write(0xFF);
                 if (WaitForSmNotBusyStatus(timeout, out var status))
                     toReturn.Status = spiApiResponseStatus.Timeout;
 
@@ -825,7 +817,7 @@ namespace AlgoApi
 
             // End the transaction
             ChipSelectPin(true, 1);
-            _control_reg.WriteBitMask(0, _smRdWrtBit, _BitCntOfSix);
+            _control_reg.WriteBitMask(BitReset, _smRdWrtBit, _BitCntOfSix);
             return toReturn;
         }
 
@@ -872,7 +864,7 @@ namespace AlgoApi
 
             // End the transaction
             ChipSelectPin(true, 1);
-            _control_reg.WriteBitMask(0, _smRdWrtBit, _BitCntOfSix);
+            _control_reg.WriteBitMask(BitReset, _smRdWrtBit, _BitCntOfSix);
 
             // The delay comes after chip select is released, which gives the chip time for the
             // internal operation the sequence started.
@@ -948,7 +940,7 @@ namespace AlgoApi
         {
             // reset the lower control bits, remove freeze ctrl
             _control_reg.WriteBitMask(BitReset, _smRdWrtBit, _BitCntOfEight);
-            _control_reg.WriteBitMask(0, _smReadProvide4kBuffer, _BitCntOfOne);
+            _control_reg.WriteBitMask(BitReset, _smReadProvide4kBuffer, _BitCntOfOne);
             Thread.Sleep(_threadSleepcnt);
 
             // Assert reset bit
@@ -1175,12 +1167,11 @@ namespace AlgoApi
 
         public uint ReverseEndian(uint val)
         {
-            // The shift by _smReadProvide4kBuffer is 24, used here as a byte shift. For example,
-            // 0x11223344 becomes 0x44332211.
-            return ((val & 0xFF) << _smReadProvide4kBuffer) |
+            // Swaps the four bytes. For example, 0x11223344 becomes 0x44332211.
+            return ((val & 0xFF) << 24) |
                    ((val & 0xFF00) << 8) |
                    ((val & 0xFF0000) >> 8) |
-                   ((val & 0xFF000000) >> _smReadProvide4kBuffer);
+                   ((val & 0xFF000000) >> 24);
         }
 
         public ushort ReverseWordEndian(ushort val)
@@ -1194,8 +1185,8 @@ namespace AlgoApi
             // Most significant byte first. For example, 0x11223344 gives {0x11, 0x22, 0x33, 0x44}.
             return new[]
             {
-                (byte) ((val >> _smReadProvide4kBuffer) & 0xFF),
-                (byte) ((val >> _smStallCounterBits) & 0xFF),
+                (byte) ((val >> 24) & 0xFF),
+                (byte) ((val >> 16) & 0xFF),
                 (byte) ((val >> 8) & 0xFF),
                 (byte) (val & 0xFF)
             };
@@ -1208,10 +1199,10 @@ namespace AlgoApi
         /// </summary>
         private static void DelayUs(uint val)
         {
-            uint regValue = ((val & 0xFF) << _smReadProvide4kBuffer) |
+            uint regValue = ((val & 0xFF) << 24) |
                    ((val & 0xFF00) << 8) |
                    ((val & 0xFF0000) >> 8) |
-                   ((val & 0xFF000000) >> _smReadProvide4kBuffer);
+                   ((val & 0xFF000000) >> 24);
 
             // Delay time
             for (int i = 0; i < val; i++)

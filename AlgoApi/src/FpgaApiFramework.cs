@@ -156,7 +156,7 @@ namespace AlgoApi
                 {
                     message.AppendLine(string.Format("    DUT {0}:{1}", Dut.Id, GetRealPinName(offender.PinName)));
                 }
-                throw new ViperException((ErrorCodes)ErrorCodes.CONTINUITY_TEST_FAIL, message.ToString());
+                throw new ViperException(ErrorCodes.CONTINUITY_TEST_FAIL, message.ToString());
             }
 
             // Reaching here means every checked pin passed.
