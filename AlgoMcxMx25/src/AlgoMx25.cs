@@ -178,8 +178,7 @@ namespace AlgoMcxMx25
             var m = new Mx25DriverInfo();
             var f = new Mx25DriverInfo();
             var device = new MX25Info<int, Mx25DriverInfo, Mx25DriverInfo>(1, m, f);
-            var result = JsonConvert.SerializeObject(device);
-            return result;
+            return JsonConvert.SerializeObject(device);
         }
 
         ////-------------------------------------------------------------------------------

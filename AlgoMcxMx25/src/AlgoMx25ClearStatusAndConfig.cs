@@ -48,8 +48,7 @@ namespace AlgoMcxMx25
 
             // Read Status Register and verify content has been properly updated for Software protection configuration
             var opCode = new SQspiCommandParameters("Read Status Register", 0x5, 1, 0, 1, 0);
-            var response1 = _api.ReadDataFifo(opCode, 0, 1, 1, out var statusReg);
-            if (response1.Fail)
+            if (_api.ReadDataFifo(opCode, 0, 1, 1, out var statusReg).Fail)
                 throw new ViperException(ErrorCodes.Driver, "Fail to Read Status Register");
 
             Logger.Info(_api.CreateStringFromBuffer("Status Register value from device: ", statusReg));
@@ -61,8 +60,7 @@ namespace AlgoMcxMx25
             // The configuration register is read back on its own using opcode 0x15 and compared
             // the same way.
             opCode = new SQspiCommandParameters("Read Configuration Register", 0x15, 1, 0, 1, 0);
-            var response2 = _api.ReadDataFifo(opCode, 0, 1, 1, out var configReg);
-            if (response2.Fail)
+            if (_api.ReadDataFifo(opCode, 0, 1, 1, out var configReg).Fail)
                 throw new ViperException(ErrorCodes.Driver, "Fail to Read Configuration Register");
 
             Logger.Info(_api.CreateStringFromBuffer("Configuration Register value from device: ", configReg));

@@ -56,7 +56,7 @@ namespace AlgoMcxMx25
             // coming back on success.
             if (_apiV04.ReadDataFifo(readUidCommand, 0x70, 1, 15, out data).Fail)
             {
-                throw new ViperException(ErrorCodes.DeviceInitialization, $"Device Unique ID Error !!! ");
+                throw new ViperException(ErrorCodes.DeviceInitialization, "Device Unique ID Error !!! ");
             }
 
             if (data.Length != 15)

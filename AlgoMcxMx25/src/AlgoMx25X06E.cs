@@ -306,7 +306,7 @@ Security Register:
                     // A read with no region enabled is rejected, while a program job with none
                     // still builds a queue.
                     throw new ViperException(ErrorCodes.IncorrectConfigurationSuppliedToMethod,
-                        $"ConstructOperationQueue has been called without a region enabled.");
+                        "ConstructOperationQueue has been called without a region enabled.");
                 }
                 
                 

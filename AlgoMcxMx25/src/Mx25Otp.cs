@@ -106,9 +106,9 @@ namespace AlgoMcxMx25
                     8,
                     5,
                     6,
-                    254,
+                    0xFE,
                     0,
-                    255);
+                    0xFF);
 
             // This is a command-only transfer with an empty payload; nothing but the opcode is
             // sent.
@@ -122,7 +122,7 @@ namespace AlgoMcxMx25
         {
             // The device address is the slice offset plus the base offset. For example, slice
             // offset 0x40 with base 0x100 gives 0x140.
-            var result = ((IAlgoApi)this._api).BeginWriteData(this._writeCommand, slice.NumberOfSlices, this._parms.OtpPageSize, slice.SliceOffset + this._memOffset);
+            var result = this._api.BeginWriteData(this._writeCommand, slice.NumberOfSlices, this._parms.OtpPageSize, slice.SliceOffset + this._memOffset);
 
             if (result.Fail)
                 throw new ViperException(ErrorCodes.OperationFailed, string.Format("OTP Program - Address: {0} - {1}"
@@ -133,7 +133,7 @@ namespace AlgoMcxMx25
         {
             // Waits up to 9000 for the FPGA to finish the page writes started in BeginWrite; any
             // failure reported here is a failed write.
-            var result = ((IAlgoApi)this._api).EndVerifyData(9000);
+            var result = this._api.EndVerifyData(9000);
 
             if (result.Fail)
                 throw new ViperException(ErrorCodes.OperationFailed, string.Format("OTP Program {0} - Status:0x{1:X8}", result.ResponseString, result.ResponseValue));
@@ -158,9 +158,9 @@ namespace AlgoMcxMx25
                     8,
                     5,
                     6,
-                    254,
+                    0xFE,
                     0,
-                    255);
+                    0xFF);
 
             // A failure to exit throws, which leaves the chip in OTP mode and would misdirect
             // whatever operation runs next.
@@ -273,9 +273,9 @@ namespace AlgoMcxMx25
                     8,
                     5,
                     6,
-                    254,
+                    0xFE,
                     0,
-                    255);
+                    0xFF);
 
             var result = this._api.WriteCmdFifoData(blockCommand, 0, new byte[] { }, false, true);
             if (result.Fail)
@@ -300,9 +300,9 @@ namespace AlgoMcxMx25
                     8,
                     5,
                     6,
-                    254,
+                    0xFE,
                     0,
-                    255);
+                    0xFF);
 
             var result = this._api.WriteCmdFifoData(blockCommand, 0, new byte[] { }, false, true);
             if (result.Fail)
@@ -326,7 +326,7 @@ namespace AlgoMcxMx25
         public void EndWrite( IMultiSlice slice)
         {
             // A mismatch or timeout is reported here, not in BeginWrite.
-            var result = ((IAlgoApi)this._api).EndVerifyData(9000);
+            var result = this._api.EndVerifyData(9000);
 
             if (result.Fail)
                 throw new ViperException(ErrorCodes.OperationNotSupported, string.Format("OTP Verify {0}",
@@ -473,9 +473,9 @@ namespace AlgoMcxMx25
                 8,
                 5,
                 6,
-                254,
+                0xFE,
                 0,
-                255);
+                0xFF);
 
             var result = this._api.WriteCmdFifoData(blockCommand, 0, new byte[] { }, false, true);
             if (result.Fail)
@@ -499,7 +499,7 @@ namespace AlgoMcxMx25
         public void EndWrite( IMultiSlice slice)
         {
 
-            var result = ((IAlgoApi)this._api).EndVerifyData(9000);
+            var result = this._api.EndVerifyData(9000);
 
             if (result.Fail)
                 throw new ViperException(ErrorCodes.Failure, string.Format("OTP BlankCheck {0}",
@@ -523,9 +523,9 @@ namespace AlgoMcxMx25
                     8,
                     5,
                     6,
-                    254,
+                    0xFE,
                     0,
-                    255);
+                    0xFF);
 
             var result = this._api.WriteCmdFifoData(blockCommand, 0, new byte[] { }, false, true);
             if (result.Fail)
@@ -546,9 +546,9 @@ namespace AlgoMcxMx25
                     8,
                     5,
                     6,
-                    254,
+                    0xFE,
                     0,
-                    255);
+                    0xFF);
 
             var result = this._api.WriteCmdFifoData(blockCommand, 0, new byte[] { }, false, true);
             if (result.Fail)
@@ -625,9 +625,9 @@ namespace AlgoMcxMx25
                    8,
                    5,
                    6,
-                   254,
+                   0xFE,
                    0,
-                   255);
+                   0xFF);
 
             var result = this._api.WriteCmdFifoData(blockCommand, 0, new byte[] { }, false, true);
             if (result.Fail)
@@ -656,16 +656,16 @@ namespace AlgoMcxMx25
                 8,
                 5,
                 6,
-                254,
+                0xFE,
                 0,
-                255);
+                0xFF);
 
             result = this._api.WriteCmdFifoData(blockCommand, 0, new byte[] { }, false, true);
             if (result.Fail)
                 throw new ViperException(ErrorCodes.OperationNotSupported, $" Failed to exit secured OTP area - Status: {result.ResponseValue:X} - {result.ResponseString} ");
 
 
-            ((IAlgoApi)this._api).ResetCommandInterface();
+            this._api.ResetCommandInterface();
 
             if (readResult.Fail)
                 throw new ViperException(ErrorCodes.OperationFailed, $"OTP Read - Address: {dataSlice.SliceOffset} - {readResult.ResponseString}");

@@ -117,9 +117,9 @@ namespace AlgoMcxMx25
                             0,
                             5,
                             6,
-                            4294967294u,
+                            0xFFFFFFFE,
                             0,
-                            uint.MaxValue);
+                            0xFFFFFFFF);
 
                         // No data bytes are sent with the command, so it carries only the opcode.
                         // Unlike the OTP enter and exit commands, it passes true for the fourth
@@ -153,7 +153,7 @@ namespace AlgoMcxMx25
                     byte[] dataReadSecRegister;
                     if (_api.ReadDataFifo(readParms, 0x0, 1, 1, out dataReadSecRegister).Fail)
                         throw new ViperException(ErrorCodes.OperationAborted, "Fail to Read Security Register");
-                    Logger.Info(((IAlgoApi)_api).CreateStringFromBuffer("Read - Security Register: ", dataReadSecRegister));
+                    Logger.Info(_api.CreateStringFromBuffer("Read - Security Register: ", dataReadSecRegister));
 
                     // Turns the raw bit back into the enum so the value read from the device
                     // appears in the configuration.
@@ -181,7 +181,7 @@ namespace AlgoMcxMx25
             if (_api.ReadDataFifo(readParms, 0x0, 1, 1, out dataReadSecRegister).Fail)
                 throw new ViperException(ErrorCodes.OperationAborted, "Fail to Read Security Register");
 
-            Logger.Info(((IAlgoApi)_api).CreateStringFromBuffer("Security Register value from device: ", dataReadSecRegister));
+            Logger.Info(_api.CreateStringFromBuffer("Security Register value from device: ", dataReadSecRegister));
 
             // Compares only the masked bit. For example, expected 0x02 against a read of 0x42
             // still passes.
@@ -318,7 +318,7 @@ namespace AlgoMcxMx25
             switch (_parms.JobOperation)
             {
                 case JobOperation.Program:
-                    SQspiCommandParameters command; ;
+                    SQspiCommandParameters command;
 
                     command = new SQspiCommandParameters(
                        "Write Registers",
@@ -331,12 +331,12 @@ namespace AlgoMcxMx25
                        0,
                        5,
                        6,
-                       4294967294u,
+                       0xFFFFFFFE,
                        0,
-                       uint.MaxValue);
+                       0xFFFFFFFF);
 
                     // Both bytes go out in a single write, status first and then configuration.
-                    var result = this._api.WriteCmdFifoData(command, 0, new byte[] { (byte)(StatusReg), (byte)(ConfigurationReg) }, true, true);
+                    var result = this._api.WriteCmdFifoData(command, 0, new[] { StatusReg, ConfigurationReg }, true, true);
                     if (result.Fail)
                         throw new ViperException(ErrorCodes.OperationFailed, $" Failed to write Status and Configuration Register - Status:0x{result.ResponseValue:X8} - {result.ResponseString}  ");
 
@@ -364,7 +364,7 @@ namespace AlgoMcxMx25
                     byte[] dataReadStatus;
                     if (_api.ReadDataFifo(command, 0x0, 1, 1, out dataReadStatus).Fail)
                         throw new ViperException(ErrorCodes.OperationAborted, "Fail to Read Status Register");
-                    Logger.Info(((IAlgoApi)_api).CreateStringFromBuffer("Read - Status Register: ", dataReadStatus));
+                    Logger.Info(_api.CreateStringFromBuffer("Read - Status Register: ", dataReadStatus));
                     StatusReg = dataReadStatus[0];
 
 
@@ -381,7 +381,7 @@ namespace AlgoMcxMx25
                     byte[] dataRead;
                     if (_api.ReadDataFifo(command, 0x0, 1, 1, out dataRead).Fail)
                         throw new ViperException(ErrorCodes.OperationAborted, "Fail to Read Configuration Register");
-                    Logger.Info(((IAlgoApi)_api).CreateStringFromBuffer("Read - Configuration Register: ", dataRead));
+                    Logger.Info(_api.CreateStringFromBuffer("Read - Configuration Register: ", dataRead));
                     ConfigurationReg = dataRead[0];
                     break;
             }
@@ -404,14 +404,14 @@ namespace AlgoMcxMx25
             if (_api.ReadDataFifo(command, 0x0, 1, 1, out dataReadStatus).Fail)
                 throw new ViperException(ErrorCodes.OperationAborted, "Fail to Read Status Register");
             
-            Logger.Info(((IAlgoApi)_api).CreateStringFromBuffer("Status Register value from device: ", dataReadStatus));
+            Logger.Info(_api.CreateStringFromBuffer("Status Register value from device: ", dataReadStatus));
 
             // Every bit is compared, so a volatile bit that differs from the requested value makes
             // the verify fail.
             if (StatusReg != dataReadStatus[0])
             {
                 throw new ViperException(ErrorCodes.OperationNotSupported,
-                    $"Status Register - Bit:[7-0] - Expected:0x{(byte)StatusReg:X2} - Actual:0x{dataReadStatus[0]:X2} ");
+                    $"Status Register - Bit:[7-0] - Expected:0x{StatusReg:X2} - Actual:0x{dataReadStatus[0]:X2} ");
             }
 
 
@@ -429,12 +429,12 @@ namespace AlgoMcxMx25
             if (_api.ReadDataFifo(command, 0x0, 1, 1, out dataRead).Fail)
                 throw new ViperException(ErrorCodes.OperationAborted, "Fail to Read Configuration Register");
             
-            Logger.Info(((IAlgoApi)_api).CreateStringFromBuffer("Configuration Register value from device: ", dataRead));
+            Logger.Info(_api.CreateStringFromBuffer("Configuration Register value from device: ", dataRead));
 
             if (ConfigurationReg != dataRead[0])
             {
                 throw new ViperException(ErrorCodes.OperationNotSupported,
-                    $"Configuration Register - Bit:[7-0] - Expected:0x{(byte)ConfigurationReg:X2} - Actual:0x{dataRead[0]:X2} ");
+                    $"Configuration Register - Bit:[7-0] - Expected:0x{ConfigurationReg:X2} - Actual:0x{dataRead[0]:X2} ");
             }
         }
 
@@ -449,29 +449,29 @@ namespace AlgoMcxMx25
 
             // If ORing in the mask changes it, a bit outside the mask was set. For example, value
             // 0x84 with mask 0x3C gives 0xBC, which is not equal to 0x3C and so is rejected.
-            if ((((byte)StatusReg) | _parms.StatusRegisterMask) != _parms.StatusRegisterMask)
+            if ((StatusReg | _parms.StatusRegisterMask) != _parms.StatusRegisterMask)
             {
-                errors.Add(new DriverValidationError(200, $"Invalid value in Status Register - Value:0x{(byte)StatusReg:X2} - Usable bit Mask:0x{_parms.StatusRegisterMask:X2} "));
+                errors.Add(new DriverValidationError(200, $"Invalid value in Status Register - Value:0x{StatusReg:X2} - Usable bit Mask:0x{_parms.StatusRegisterMask:X2} "));
                 hasError = true;
             }
 
             // Every default bit has to stay set. For example, with default 0x40, value 0x04 gives
             // 0x04 & 0x40 = 0, which is rejected.
-            if ((byte)((byte)StatusReg & _statusRegisterDefault) != _statusRegisterDefault)
+            if ((StatusReg & _statusRegisterDefault) != _statusRegisterDefault)
             {
-                errors.Add(new DriverValidationError(200, $"Invalid value in Status Register - Value:0x{(byte)StatusReg:X2} - Already programmed bits:0x{_statusRegisterDefault:X2} "));
+                errors.Add(new DriverValidationError(200, $"Invalid value in Status Register - Value:0x{StatusReg:X2} - Already programmed bits:0x{_statusRegisterDefault:X2} "));
                 hasError = true;
             }
 
-            if ((((byte)ConfigurationReg) | _parms.ConfigurationRegisterMask) != _parms.ConfigurationRegisterMask)
+            if ((ConfigurationReg | _parms.ConfigurationRegisterMask) != _parms.ConfigurationRegisterMask)
             {
-                errors.Add(new DriverValidationError(201, $"Invalid value in Configuration Register - Value:0x{(byte)ConfigurationReg:X2} - Usable bit Mask:0x{_parms.ConfigurationRegisterMask:X2} "));
+                errors.Add(new DriverValidationError(201, $"Invalid value in Configuration Register - Value:0x{ConfigurationReg:X2} - Usable bit Mask:0x{_parms.ConfigurationRegisterMask:X2} "));
                 hasError = true;
             }
 
-            if ((byte)((byte)ConfigurationReg & _configRegisterDefault) != _configRegisterDefault)
+            if ((ConfigurationReg & _configRegisterDefault) != _configRegisterDefault)
             {
-                errors.Add(new DriverValidationError(200, $"Invalid value in Configuration Register - Value:0x{(byte)ConfigurationReg:X2} - Already programmed bits:0x{_configRegisterDefault:X2} "));
+                errors.Add(new DriverValidationError(200, $"Invalid value in Configuration Register - Value:0x{ConfigurationReg:X2} - Already programmed bits:0x{_configRegisterDefault:X2} "));
                 hasError = true;
             }
 

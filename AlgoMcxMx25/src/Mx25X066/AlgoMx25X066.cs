@@ -192,12 +192,12 @@ Status Register:
                             switch(processType)
                             {
                                 case 0:
-                                    Console.WriteLine($" -->> Add Programming & Verify to the Queue");
+                                    Console.WriteLine(" -->> Add Programming & Verify to the Queue");
                                     operationList.Enqueue(new DriverOperation(DriverOperationType.Program, null, new int[1]));
                                     operationList.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new int[1]));
                                     break;
                                 case 1:
-                                    Console.WriteLine($" -->> Add Verify only to the Queue");
+                                    Console.WriteLine(" -->> Add Verify only to the Queue");
                                     operationList.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new int[1]));
                                     break;
                             }
@@ -218,7 +218,7 @@ Status Register:
                 else
                 {
                     throw new ViperException(ErrorCodes.IncorrectConfigurationSuppliedToMethod,
-                        $"ConstructOperationQueue has been called without a region enabled.");
+                        "ConstructOperationQueue has been called without a region enabled.");
                 }
                 
                 
