@@ -175,9 +175,9 @@ namespace AlgoMcxMx25
         /// <returns>A string of the algorithm data</returns>
         public override string CollectDeviceInfo()
         {
-            var m = new Mx25DriverInfo();
-            var f = new Mx25DriverInfo();
-            var device = new MX25Info<int, Mx25DriverInfo, Mx25DriverInfo>(1, m, f);
+            var deviceInfo = new Mx25DriverInfo();
+            var driverInfo = new Mx25DriverInfo();
+            var device = new MX25Info<int, Mx25DriverInfo, Mx25DriverInfo>(1, deviceInfo, driverInfo);
             return JsonConvert.SerializeObject(device);
         }
 

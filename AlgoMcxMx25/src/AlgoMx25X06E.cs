@@ -207,10 +207,10 @@ Security Register:
         public override string CollectDeviceInfo()
         {
 
-            var devInfo = new Mx25DriverInfo();
+            var deviceInfo = new Mx25DriverInfo();
             var driverInfo = new Mx25DriverInfo();
 
-            return JsonConvert.SerializeObject(new MX25Info<int, Mx25DriverInfo, Mx25DriverInfo>(1, devInfo, driverInfo));
+            return JsonConvert.SerializeObject(new MX25Info<int, Mx25DriverInfo, Mx25DriverInfo>(1, deviceInfo, driverInfo));
         }
 
         /// <summary>
