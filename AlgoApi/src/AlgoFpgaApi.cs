@@ -898,11 +898,11 @@ namespace AlgoApi
         /// ChipSelect pin implementation
         /// </summary>
         /// <param name="value"></param>
-        /// <param name="CsPinCnt"></param>
-        public void ChipSelectPin(bool value, int CsPinCnt)
+        /// <param name="csPinCnt"></param>
+        public void ChipSelectPin(bool value, int csPinCnt)
         {
             var pin = _control.PinResources.Find(x => x.PinName == "EX1");
-            if (CsPinCnt == 2)
+            if (csPinCnt == 2)
             {
                 pin = _control.PinResources.Find(x => x.PinName == "EX2");
             }

@@ -38,9 +38,9 @@ namespace AlgoApi
         /// <summary>
         /// Set the Chip Select for Sc-Spi on the first 2 bits of the Pin
         /// </summary>
-        /// <param name="value1">The Value of CS1 True for De-assert or High, false for Low</param>
-        /// <param name="value2">The Value of CS2</param>
-        void ChipSelectPin(bool value1, int value2 );
+        /// <param name="value">The value of the chip select: True for De-assert or High, false for Low</param>
+        /// <param name="csPinCnt">2 selects CS2; any other value selects CS1</param>
+        void ChipSelectPin(bool value, int csPinCnt);
 
         /// <summary>
         /// Scope signal
